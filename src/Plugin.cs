@@ -457,6 +457,25 @@ namespace TabsLevelReplay
             return null;
         }
 
+        // 缺失兵种: 两队里解析不到兵种的单位, 按显示名分组计数
+        internal static List<MissingUnitInfo> AnalyzeMissing(ReplayEntryData entry)
+        {
+            var list = new List<MissingUnitInfo>();
+            if (entry == null) return list;
+            var all = new List<ReplayUnitData>();
+            if (entry.unitsTeam0 != null) all.AddRange(entry.unitsTeam0);
+            if (entry.unitsTeam1 != null) all.AddRange(entry.unitsTeam1);
+            foreach (ReplayUnitData d in all)
+            {
+                if (d == null || ResolveBlueprint(d.modId, d.unitId, d.unitName, d.assetName) != null) continue;
+                string name = SanitizeStoredName(d.unitName) ?? "";
+                MissingUnitInfo info = list.Find(m => m.displayName == name);
+                if (info == null) { info = new MissingUnitInfo { displayName = name }; list.Add(info); }
+                info.count++;
+            }
+            return list;
+        }
+
         // 阵型抓取
         internal static List<ReplayUnitData> CaptureTeam(TeamLayouts layouts, Team team)
         {

@@ -108,4 +108,11 @@ namespace TabsLevelReplay
             levels = new List<LevelReplaySet>();
         }
     }
+
+    /// <summary>缺失兵种 (存档里的兵种在游戏里已找不到): 显示名与数量。</summary>
+    internal class MissingUnitInfo
+    {
+        public string displayName;
+        public int count;
+    }
 }
