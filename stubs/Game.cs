@@ -223,7 +223,7 @@ namespace Landfall.TABS.GameMode
         public bool MatchOver { get; set; }
         public bool InBattle { get; protected set; }
         public TeamLayouts TeamLayouts { get; private set; }
-        public UnitPlacementBrush Brush { get { return GetComponent<UnitPlacementBrush>(); } }
+        public UnitPlacementBrush Brush { get { UnitPlacementBrush b = GetComponent<UnitPlacementBrush>(); b.Layouts = TeamLayouts; return b; } }
         public VerticalCurtainController CurtainController { get { return GetComponent<VerticalCurtainController>(); } }
         /// <summary>What each team had when the battle started; a restart places it again.</summary>
         protected TABSCampaignLevelAsset.TABSLayoutUnit[] m_startRed = new TABSCampaignLevelAsset.TABSLayoutUnit[0];
