@@ -105,7 +105,8 @@ namespace TabsLevelReplay.Example
         public Vector2? Find(string text)
         {
             TMP_Text t = UnityEngine.Object.FindObjectsOfType(typeof(TMP_Text)).Cast<TMP_Text>().FirstOrDefault(x => x.text == text);
-            GUIDrawn d = GUI.drawn.LastOrDefault(g => g.kind == "label" && g.text != null && g.text.Contains(text));
+            GUIDrawn d = GUI.drawn.LastOrDefault(g => g.kind == "label" && g.text == text)
+                ?? GUI.drawn.LastOrDefault(g => g.kind == "label" && g.text != null && g.text.Contains(text));
             if (t == null && d != null) return new Vector2(d.rect.center.x, Screen.height - d.rect.center.y);
             if (t == null) return null;
             RectTransform rt = (RectTransform)t.transform;
