@@ -1798,8 +1798,8 @@ namespace TabsLevelReplay
             // entry as a new record.
             try { overwrote = ReplayStore.ReplaceEntry(key, seq, entry); }
             catch (Exception e) { LogWarning("覆盖失败: " + e.Message); }
-            // The loop entry switches to the new formation in both branches.
-            try { ReplayEngine._loopEntry = entry; } catch { }
+            // The loop entry switches to the new formation: the stored record when it was overwritten.
+            try { ReplayEngine._loopEntry = overwrote ? (ReplayStore.FindEntry(key, seq) ?? entry) : entry; } catch { }
             if (overwrote)
             {
                 LogInfo("已用新阵型覆盖录像 #" + seq);
