@@ -150,7 +150,7 @@ namespace Landfall.TABS
             _scene = "MainMenu";
             NewSceneObject("EventSystem", typeof(EventSystem));
             NewSceneObject("MainMenuStateHandler", typeof(MainMenuStateHandler), typeof(MainMenuUIHandler));
-            LevelSelection page = NewSceneObject("LevelSelection", typeof(RectTransform), typeof(LevelSelection), typeof(CampaignLevelSelector)).GetComponent<LevelSelection>();
+            LevelSelection page = NewSceneObject("LevelSelection", typeof(RectTransform), typeof(LevelSelection), typeof(CampaignLevelSelector), typeof(UIStateManager.InterfaceStateManager)).GetComponent<LevelSelection>();
             page.OpenCampaignList();
         }
 

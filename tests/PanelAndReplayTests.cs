@@ -50,6 +50,20 @@ namespace TabsLevelReplay.Tests
         }
 
         [Fact]
+        public void RightClickOnABattleButtonDoesNotReachItsOwnHandler()
+        {
+            var host = Game.Fresh();
+            var go = new GameObject("Battle", typeof(RectTransform), typeof(UnityEngine.UI.Graphic), typeof(CustomContentBattleButton));
+            ((RectTransform)go.transform).rect = new Rect(0f, 0f, 100f, 100f);
+            try
+            {
+                host.Click(new Vector2(50f, 50f), 1);
+                Assert.False(go.GetComponent<CustomContentBattleButton>().DetailsShown);
+            }
+            finally { Object.Destroy(go); }
+        }
+
+        [Fact]
         public void LoadPlacesTheRecordLockedAndLoopsWithoutProgress()
         {
             var host = OpenPanel(SavedTwice(), "Level 1");
