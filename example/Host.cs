@@ -18,6 +18,7 @@ namespace TabsLevelReplay.Example
     public class Host
     {
         public const float FrameTime = 1f / 60f;
+        static readonly string[] UnitNames = { "Knight", "Archer", "Farmer", "Viking" };
         public readonly TABSCampaignAsset Campaign;
         public readonly string DataDir;
 
@@ -30,7 +31,7 @@ namespace TabsLevelReplay.Example
             Localizer.m_locale = english ? 0 : 7;
             Localizer.ActiveCultureInfo = new CultureInfo(english ? "en-US" : "zh-CN");
 
-            foreach (string unit in new[] { "Knight", "Archer", "Farmer", "Viking" }) AddBlueprint(unit);
+            foreach (string unit in UnitNames) AddBlueprint(unit);
             var levels = new List<TABSCampaignLevelAsset>();
             for (int i = 1; i <= 3; i++)
             {
@@ -60,7 +61,7 @@ namespace TabsLevelReplay.Example
         /// <summary>A unit blueprint back in the game (or new); the same name keeps the same ID.</summary>
         public static void AddBlueprint(string name)
         {
-            int id = Array.IndexOf(new[] { "Knight", "Archer", "Farmer", "Viking" }, name) + 1;
+            int id = Array.IndexOf(UnitNames, name) + 1;
             if (id == 0) id = 100 + _nextUnitId++;
             var bp = new UnitBlueprint { name = name + "_Blueprint", Entity = new DatabaseEntity { GUID = new DatabaseID(0, id), Name = name } };
             LandfallUnitDatabase.GetDatabase().UnitList.Add(bp);

@@ -164,6 +164,7 @@ namespace Landfall.TABS
             NewSceneObject("EventSystem", typeof(EventSystem));
             GameObject go = NewSceneObject("GameMode", typeof(CampaignGameMode), typeof(UnitPlacementBrush), typeof(PlacementUI), typeof(VerticalCurtainController));
             CampaignGameMode mode = go.GetComponent<CampaignGameMode>();
+            mode.Brush.Layouts = mode.TeamLayouts;
             go.GetComponent<PlacementUI>().SetBrush(mode.Brush);
             ServiceLocator.GetService<GameModeService>().CurrentGameMode = mode;
             mode.Begin(CampaignPlayerDataHolder.GetCurrentLevel());
@@ -223,7 +224,7 @@ namespace Landfall.TABS.GameMode
         public bool MatchOver { get; set; }
         public bool InBattle { get; protected set; }
         public TeamLayouts TeamLayouts { get; private set; }
-        public UnitPlacementBrush Brush { get { UnitPlacementBrush b = GetComponent<UnitPlacementBrush>(); b.Layouts = TeamLayouts; return b; } }
+        public UnitPlacementBrush Brush { get { return GetComponent<UnitPlacementBrush>(); } }
         public VerticalCurtainController CurtainController { get { return GetComponent<VerticalCurtainController>(); } }
         /// <summary>What each team had when the battle started; a restart places it again.</summary>
         protected TABSCampaignLevelAsset.TABSLayoutUnit[] m_startRed = new TABSCampaignLevelAsset.TABSLayoutUnit[0];
