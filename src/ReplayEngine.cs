@@ -331,6 +331,8 @@ namespace TabsLevelReplay
                 }
             }
 
+            // With the Enabled setting off nothing is captured, so OnBattleWon records and asks nothing.
+            if (ReplayPlugin.Instance != null && ReplayPlugin.Instance._cfgEnabled != null && !ReplayPlugin.Instance._cfgEnabled.Value) return;
             // 抓取阵型要用到游戏模式的 TeamLayouts
             BaseGameMode mode = ReplayRuntime.GetCurrentGameMode();
             if (mode == null) { return; }

@@ -41,7 +41,7 @@ namespace TabsLevelReplay
         private static bool _logReady;
 
         // 配置
-        private ConfigEntry<bool> _cfgEnabled;
+        internal ConfigEntry<bool> _cfgEnabled;
         private ConfigEntry<bool> _cfgAutoStart;
         /// <summary>
         /// Copied into ReplayStore.MaxSlots once at startup; MaxSlots then sets both the panel

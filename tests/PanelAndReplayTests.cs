@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Linq;
-using BepInEx.Configuration;
 using Landfall.TABS;
 using TabsLevelReplay.Example;
 using UnityEngine;
@@ -117,13 +116,20 @@ namespace TabsLevelReplay.Tests
         }
 
         [Fact]
-        public void DisabledPluginOpensNoPanel()
+        public void DisabledPluginRecordsNothingAndOpensNoPanel()
         {
             var host = Game.Fresh();
-            var enabled = (ConfigEntry<bool>)typeof(ReplayPlugin).GetField("_cfgEnabled", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ReplayPlugin.Instance);
-            enabled.Value = false;
-            try { OpenPanel(host, "Level 2"); Assert.False(Shows("关卡回放")); }
-            finally { enabled.Value = true; }
+            ReplayPlugin.Instance._cfgEnabled.Value = false;
+            try
+            {
+                OpenPanel(host, "Level 2");
+                Assert.False(Shows("关卡回放"));
+                for (int i = 0; i < 2; i++) host.Play("level 2", "place Knight 0 0", "start", "win red", "wait 1s");
+                Assert.Empty(ReplayStore.GetEntries("0:102"));
+                host.Play("next", "wait 1s");
+                Assert.Equal("Level 3", CampaignPlayerDataHolder.GetCurrentLevel().Entity.Name);
+            }
+            finally { ReplayPlugin.Instance._cfgEnabled.Value = true; }
         }
 
         [Fact]
