@@ -32,18 +32,16 @@ namespace TabsLevelReplay.Example
             Localizer.ActiveCultureInfo = new CultureInfo(english ? "en-US" : "zh-CN");
 
             foreach (string unit in UnitNames) AddBlueprint(unit);
-            var levels = new List<TABSCampaignLevelAsset>();
-            for (int i = 1; i <= 3; i++)
-            {
-                var level = new TABSCampaignLevelAsset { name = "Level" + i, Entity = new DatabaseEntity { GUID = new DatabaseID(0, 100 + i), Name = "Level " + i } };
-                level.BlueLayout = Enumerable.Range(0, i + 1).Select(k => new TABSCampaignLevelAsset.TABSLayoutUnit
-                {
-                    m_unitBlueprint = Blueprint(k % 2 == 0 ? "Farmer" : "Viking"), m_position = new Vector3(k * 2f, 0f, 20f), Rotation = 180f, CampaignUnit = true,
-                }).ToArray();
-                levels.Add(level);
-            }
-            Campaign = new TABSCampaignAsset { name = "Campaign 1", LevelsInCampaign = levels.ToArray() };
+            TABSCampaignLevelAsset[] levels = Enumerable.Range(1, 3).Select(i => NewLevel("Level " + i, 100 + i, i + 1)).ToArray();
+            Campaign = new TABSCampaignAsset { name = "Campaign 1", LevelsInCampaign = levels };
             CampaignPlayerDataHolder.Campaigns.Add(Campaign);
+            // The player's own battles, shown on the custom battles screen (action "custom").
+            foreach (string battle in new[] { "Hill Fort", "River Ford" })
+            {
+                TABSCampaignLevelAsset level = NewLevel(battle, 200 + CampaignPlayerDataHolder.CustomBattles.Count + 1, 2);
+                level.LocalClientOwnedCustomContent = true;
+                CampaignPlayerDataHolder.CustomBattles.Add(level);
+            }
             TABSSceneManager.LoadMainMenu();
 
             // As BepInEx does: the plug-in is a component on its own object, and Awake runs on adding it.
@@ -52,6 +50,18 @@ namespace TabsLevelReplay.Example
         }
 
         static int _nextUnitId = 1;
+
+        static TABSCampaignLevelAsset NewLevel(string name, int id, int blueUnits)
+        {
+            return new TABSCampaignLevelAsset
+            {
+                name = name.Replace(" ", ""), Entity = new DatabaseEntity { GUID = new DatabaseID(0, id), Name = name },
+                BlueLayout = Enumerable.Range(0, blueUnits).Select(k => new TABSCampaignLevelAsset.TABSLayoutUnit
+                {
+                    m_unitBlueprint = Blueprint(k % 2 == 0 ? "Farmer" : "Viking"), m_position = new Vector3(k * 2f, 0f, 20f), Rotation = 180f, CampaignUnit = true,
+                }).ToArray(),
+            };
+        }
 
         public static UnitBlueprint Blueprint(string name)
         {
@@ -132,6 +142,10 @@ namespace TabsLevelReplay.Example
             switch (w[0])
             {
                 case "menu": TABSSceneManager.LoadMainMenu(); break;
+                case "custom":
+                    TABSSceneManager.LoadMainMenu();
+                    ((LevelSelection)UnityEngine.Object.FindObjectsOfType(typeof(LevelSelection))[0]).OpenCustomBattles();
+                    break;
                 case "level":
                     CampaignPlayerDataHolder.SelectedCampaign = Campaign;
                     CampaignPlayerDataHolder.LoadCampaignLevelWithIndex((int)num(1) - 1);

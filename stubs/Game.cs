@@ -385,6 +385,8 @@ public class MouseLook : MonoBehaviour
 public static class CampaignPlayerDataHolder
 {
     public static readonly List<TABSCampaignAsset> Campaigns = new List<TABSCampaignAsset>();
+    /// <summary>The player's own battles outside any campaign.</summary>
+    public static readonly List<TABSCampaignLevelAsset> CustomBattles = new List<TABSCampaignLevelAsset>();
     public static readonly HashSet<string> CompletedLevels = new HashSet<string>();
     public static TABSCampaignAsset SelectedCampaign { get; set; }
     public static bool AutoLoadNextLevel { get; set; }
@@ -467,7 +469,7 @@ namespace GamepadUI.StateManager.Core
 {
     public class UIComponent : MonoBehaviour
     {
-        public enum LevelType { None = 0, Campaigns = 1, CampaignLevels = 2 }
+        public enum LevelType { None = 0, Campaigns = 1, CampaignLevels = 2, CustomBattles = 3 }
         protected LevelType levelType;
         protected UIStateManager.InterfaceStateManager stateManager;
     }
@@ -501,6 +503,14 @@ public class LevelSelection : GamepadUI.StateManager.Core.UIComponent
         Populate(0);
     }
 
+    /// <summary>The custom battles screen: a card per battle of the player's own.</summary>
+    public void OpenCustomBattles()
+    {
+        levelType = LevelType.CustomBattles;
+        OpenPage();
+        Populate(0);
+    }
+
     void OpenPage() { gameObject.SetActive(true); }
 
     void LoadCampaign() { levelType = LevelType.CampaignLevels; Populate(0); }
@@ -522,7 +532,7 @@ public class LevelSelection : GamepadUI.StateManager.Core.UIComponent
         {
             for (int i = 0; i < availableCampaigns.Count; i++)
             {
-                CampaignPlayCellUI cell = NewCell(i, availableCampaigns[i].name).AddComponent<CampaignPlayCellUI>();
+                CampaignPlayCellUI cell = NewCell(i, availableCampaigns[i].name, typeof(Button)).AddComponent<CampaignPlayCellUI>();
                 cell.CurrentCampaign = availableCampaigns[i];
                 cell.GetComponent<Button>().onClick.AddListener(() => OnCampaignClicked(cell));
             }
@@ -533,16 +543,21 @@ public class LevelSelection : GamepadUI.StateManager.Core.UIComponent
             for (int i = 0; i < levels.Length; i++)
             {
                 int index = i;
-                CampaignSelectedCellUI cell = NewCell(i, levels[i].Entity.Name).AddComponent<CampaignSelectedCellUI>();
+                CampaignSelectedCellUI cell = NewCell(i, levels[i].Entity.Name, typeof(Button)).AddComponent<CampaignSelectedCellUI>();
                 cell.Setup(levels[i], index);
                 cell.GetComponent<Button>().onClick.AddListener(() => CampaignPlayerDataHolder.LoadCampaignLevelWithIndex(index));
             }
         }
+        else if (levelType == LevelType.CustomBattles)
+        {
+            for (int i = 0; i < CampaignPlayerDataHolder.CustomBattles.Count; i++)
+                NewCell(i, CampaignPlayerDataHolder.CustomBattles[i].Entity.Name, typeof(CustomContentBattleButton)).GetComponent<CustomContentBattleButton>().Setup(CampaignPlayerDataHolder.CustomBattles[i]);
+        }
     }
 
-    GameObject NewCell(int i, string title)
+    GameObject NewCell(int i, string title, Type clickHandler)
     {
-        GameObject go = TABSSceneManager.NewSceneObject("Cell" + i, typeof(RectTransform), typeof(Graphic), typeof(Button));
+        GameObject go = TABSSceneManager.NewSceneObject("Cell" + i, typeof(RectTransform), typeof(Graphic), clickHandler);
         go.transform.SetParent(transform);
         RectTransform rt = (RectTransform)go.transform;
         rt.position = new Vector3(200f + i * 260f, 540f, 0f);
@@ -586,6 +601,12 @@ public class CustomContentBattleButton : MonoBehaviour, IPointerClickHandler
     TABSCampaignLevelAsset battle;
     TMP_Text BattleNameText;
     public bool DetailsShown;
+
+    internal void Setup(TABSCampaignLevelAsset customBattle)
+    {
+        battle = customBattle;
+        BattleNameText = gameObject.GetComponentInChildren<TMP_Text>(true);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnPointerClick(PointerEventData eventData)

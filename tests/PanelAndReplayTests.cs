@@ -49,17 +49,25 @@ namespace TabsLevelReplay.Tests
         }
 
         [Fact]
-        public void RightClickOnABattleButtonDoesNotReachItsOwnHandler()
+        public void CustomBattleCardOpensItsRecordsOnRightClickAndLoadsThemDirectly()
         {
             var host = Game.Fresh();
-            var go = new GameObject("Battle", typeof(RectTransform), typeof(UnityEngine.UI.Graphic), typeof(CustomContentBattleButton));
-            ((RectTransform)go.transform).rect = new Rect(0f, 0f, 100f, 100f);
-            try
-            {
-                host.Click(new Vector2(50f, 50f), 1);
-                Assert.False(go.GetComponent<CustomContentBattleButton>().DetailsShown);
-            }
-            finally { Object.Destroy(go); }
+            host.Play("custom", "click Hill Fort", "place Knight 0 0", "place Archer 2 0", "start", "win red");
+            Assert.Single(ReplayStore.GetEntries("0:201"));
+
+            host.Play("custom", "rclick Hill Fort", "wait 0.3s");
+            Assert.True(Shows("Hill Fort 1"));
+            Assert.All(Object.FindObjectsOfType(typeof(CustomContentBattleButton)).Cast<CustomContentBattleButton>(), card => Assert.False(card.DetailsShown));
+
+            CampaignPlayerDataHolder.CompletedLevels.Clear();
+            host.Play("click Hill Fort 1", "wait 0.3s");
+            Assert.Equal("Hill Fort", CampaignPlayerDataHolder.GetCurrentLevel().Entity.Name);
+            Assert.True(Host.Mode.Brush.IsBlocked);
+            host.Play("start", "win red", "wait 2s");
+            Assert.Equal(new[] { 0f, 2f }, Host.Mode.TeamLayouts.GetTeamLayout(Team.Red).Select(u => u.m_position.x));
+            Assert.False(Host.Mode.InBattle);
+            Assert.Empty(CampaignPlayerDataHolder.CompletedLevels);
+            Assert.Single(ReplayStore.GetEntries("0:201"));
         }
 
         [Fact]
