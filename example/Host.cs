@@ -36,9 +36,10 @@ namespace TabsLevelReplay.Example
             Campaign = new TABSCampaignAsset { name = "Campaign 1", LevelsInCampaign = levels };
             CampaignPlayerDataHolder.Campaigns.Add(Campaign);
             // The player's own battles, shown on the custom battles screen (action "custom").
-            foreach (string battle in new[] { "Hill Fort", "River Ford" })
+            string[] battles = { "Hill Fort", "River Ford" };
+            for (int i = 0; i < battles.Length; i++)
             {
-                TABSCampaignLevelAsset level = NewLevel(battle, 200 + CampaignPlayerDataHolder.CustomBattles.Count + 1, 2);
+                TABSCampaignLevelAsset level = NewLevel(battles[i], 201 + i, 2);
                 level.LocalClientOwnedCustomContent = true;
                 CampaignPlayerDataHolder.CustomBattles.Add(level);
             }
