@@ -1153,7 +1153,7 @@ namespace TabsLevelReplay
             // A new toast replaces the current one and restarts its 3.5 s lifetime.
             _toastText = text;
             _toastShownAt = Time.unscaledTime;
-            _toastUntil = Time.time + 3.5f;
+            _toastUntil = Time.unscaledTime + 3.5f;
         }
 
         void OnGUI()
@@ -1165,7 +1165,7 @@ namespace TabsLevelReplay
                 // then panel. The cursor is freed here as well because OnGUI runs for every GUI
                 // event.
                 if (_askOpen) RefreshCursorForAsk();
-                if (Time.time < _toastUntil && !string.IsNullOrEmpty(_toastText)) DrawToast();
+                if (Time.unscaledTime < _toastUntil && !string.IsNullOrEmpty(_toastText)) DrawToast();
                 DrawReplayHud();
                 if (_askOpen) { DrawAsk(); }
                 if (_panelOpen) DrawPanel();
@@ -1313,7 +1313,7 @@ namespace TabsLevelReplay
             // Alpha is the smaller of the fade-in and fade-out ramps: with 0.225 s left,
             // 0.225/0.45 gives 0.5 even though the fade-in has reached 1.
             float age = Time.unscaledTime - _toastShownAt;
-            float remain = _toastUntil - Time.time;
+            float remain = _toastUntil - Time.unscaledTime;
             float alpha = Mathf.Min(1f, age / ToastFadeInTime);
             if (remain < ToastFadeOutTime) alpha = Mathf.Min(alpha, remain / ToastFadeOutTime);
             alpha = Mathf.Clamp01(alpha);

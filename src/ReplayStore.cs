@@ -80,6 +80,7 @@ namespace TabsLevelReplay
                 string[] lines = System.IO.File.ReadAllLines(_filePath, System.Text.Encoding.UTF8);
                 if (lines == null || lines.Length == 0)
                 {
+                    RecoverFromBackup();
                     return;
                 }
                 int bad;
