@@ -1,11 +1,5 @@
 using System;
-using System.Collections.Concurrent;
-using BepInEx;
-using BepInEx.Logging;
 using HarmonyLib;
-using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
 
 namespace TabsLevelReplay
 {
