@@ -696,10 +696,10 @@ namespace TabsLevelReplay
                 rescued++;
             }
             if (rescued > 0)
-                ReplayPlugin.LogInfo("阵型兜底 " + (team == Team.Team1 ? "我方" : "敌方")
+                ReplayPlugin.LogInfo("阵型兜底 " + (team == Team.Red ? "我方" : "敌方")
                                      + ": 就近复用关卡原兵种 " + rescued + "/" + failed.Count + " 个");
             else
-                ReplayPlugin.LogWarning("阵型兜底 " + (team == Team.Team1 ? "我方" : "敌方")
+                ReplayPlugin.LogWarning("阵型兜底 " + (team == Team.Red ? "我方" : "敌方")
                                         + ": " + failed.Count + " 个单位附近都没有可参照的原兵种, 只能跳过");
             rescuedCount = rescued;
             return merged.ToArray();

@@ -69,7 +69,7 @@ namespace Landfall.TABS
         }
     }
 
-    public enum Team { Red = 0, Blue = 1, Team1 = Red }
+    public enum Team { Red = 0, Blue = 1 }
 
     /// <summary>The units placed for each team in the current match.</summary>
     public class TeamLayouts
