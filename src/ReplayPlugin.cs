@@ -34,7 +34,7 @@ namespace TabsLevelReplay
         /// Static handle to the running plugin, assigned first thing in Awake.
         /// </summary>
         internal static ReplayPlugin Instance;
-        internal static global::BepInEx.Logging.ManualLogSource Log;
+        internal static BepInEx.Logging.ManualLogSource Log;
         /// <summary>
         /// Becomes true in Awake; Update and LateUpdate do nothing until then.
         /// </summary>
@@ -65,12 +65,11 @@ namespace TabsLevelReplay
         private bool _panelOpen;
         /// <summary>
         /// Together with _esPreviousState and _esRef, records the EventSystem switched off by
-        /// DisableEventSystem so RestoreEventSystem can put back exactly its old enabled flag;
-        /// _esRef is held as object and cast back on restore.
+        /// DisableEventSystem so RestoreEventSystem can put back exactly its old enabled flag.
         /// </summary>
         private bool _esDisabled;
         private bool _esPreviousState;
-        private object _esRef;
+        private EventSystem _esRef;
         /// <summary>
         /// -1 means no campaign index is known for the opened cell; TryOpenPanel fills it from the
         /// cell or from the current campaign.
@@ -908,8 +907,7 @@ namespace TabsLevelReplay
             _esDisabled = false;
             try
             {
-                EventSystem es = _esRef as EventSystem;
-                if (es != null) es.enabled = _esPreviousState;
+                if (_esRef != null) _esRef.enabled = _esPreviousState;
             }
             catch (Exception e) { LogError("恢复 EventSystem 失败: " + e.Message); }
             _esRef = null;
@@ -1076,8 +1074,8 @@ namespace TabsLevelReplay
                 {
                     TABSCampaignAsset camp = ReplayEngine.PickAnyCampaignForTest();
                     if (camp == null) { _selfTestDone = true; return; }
-                    bool okTmp = ReplayEngine.TestOpenGridWithoutCell(camp);
-                    LogInfo("自检[5]: 不用战役格子, 直接指定战役打开关卡网格=" + okTmp + ", 1.8 秒后统计关卡格子");
+                    bool okGrid = ReplayEngine.TestOpenGridWithoutCell(camp);
+                    LogInfo("自检[5]: 不用战役格子, 直接指定战役打开关卡网格=" + okGrid + ", 1.8 秒后统计关卡格子");
                     _selfTestDone = true;
                     _selfTestVerifyAt = now + 1.8f;
                     break;
@@ -1104,17 +1102,17 @@ namespace TabsLevelReplay
                 _autoStartAt = Time.time + 0.5f;
                 return;
             }
-            // ready set to true postpones the start: a placement routine is still running, there
-            // are no layouts, either team is empty, or reading them threw.
-            bool ready = false;
+            // notReady postpones the start: a placement routine is still running, there are no
+            // layouts, either team is empty, or reading them threw.
+            bool notReady = false;
             try
             {
-                if (gm.Brush != null && gm.Brush.IsRunningPlacementRoutine) ready = true;
+                if (gm.Brush != null && gm.Brush.IsRunningPlacementRoutine) notReady = true;
                 TeamLayouts tl = gm.TeamLayouts;
-                if (tl == null || !tl.TeamLayoutHasUnits(Team.Red) || !tl.TeamLayoutHasUnits(Team.Blue)) ready = true;
+                if (tl == null || !tl.TeamLayoutHasUnits(Team.Red) || !tl.TeamLayoutHasUnits(Team.Blue)) notReady = true;
             }
-            catch { ready = true; }
-            if (ready)
+            catch { notReady = true; }
+            if (notReady)
             {
                 _autoStartAt = Time.time + 0.5f;
                 return;
@@ -1550,7 +1548,7 @@ namespace TabsLevelReplay
                     _cursorCtlSaved = false;
                     // Restores the saved pair once, turning an unread lock state (-1) into
                     // CursorLockMode.Locked.
-                    _cursorCtlApply.Invoke(_cursorCtl, new object[] { (CursorLockMode)(_cursorCtlPrevLock < 0 ? (int)CursorLockMode.Locked : _cursorCtlPrevLock), _cursorCtlPrevVisible });
+                    _cursorCtlApply.Invoke(_cursorCtl, new object[] { _cursorCtlPrevLock < 0 ? CursorLockMode.Locked : (CursorLockMode)_cursorCtlPrevLock, _cursorCtlPrevVisible });
                 }
             }
             catch (Exception e) { LogWarning("同步游戏光标状态失败: " + e.Message); }
@@ -2413,15 +2411,15 @@ namespace TabsLevelReplay
             }
             float okW = MeasureText(_styleButton, Lang.T("确定", "OK")) + 22f;
             float cancelW = MeasureText(_styleButton, Lang.T("取消", "Cancel")) + 22f;
-            // ok holds the cancel button at the right edge; okB is the confirm button to its left.
-            Rect ok = new Rect(dlg.xMax - 16f - cancelW, dlg.yMax - 34f, cancelW, 24f);
-            Rect okB = new Rect(ok.x - 10f - okW, dlg.yMax - 34f, okW, 24f);
-            Fill(okB, ColDeleteHover);
-            GUI.Label(okB, Lang.T("确定", "OK"), _styleButton);
-            if (GUI.Button(okB, GUIContent.none, _styleInvisible)) ApplyRename();
-            Fill(ok, ColDelete);
-            GUI.Label(ok, Lang.T("取消", "Cancel"), _styleButton);
-            if (GUI.Button(ok, GUIContent.none, _styleInvisible)) CancelRename();
+            // The cancel button sits at the right edge, the confirm button to its left.
+            Rect cancelBtn = new Rect(dlg.xMax - 16f - cancelW, dlg.yMax - 34f, cancelW, 24f);
+            Rect okBtn = new Rect(cancelBtn.x - 10f - okW, dlg.yMax - 34f, okW, 24f);
+            Fill(okBtn, ColDeleteHover);
+            GUI.Label(okBtn, Lang.T("确定", "OK"), _styleButton);
+            if (GUI.Button(okBtn, GUIContent.none, _styleInvisible)) ApplyRename();
+            Fill(cancelBtn, ColDelete);
+            GUI.Label(cancelBtn, Lang.T("取消", "Cancel"), _styleButton);
+            if (GUI.Button(cancelBtn, GUIContent.none, _styleInvisible)) CancelRename();
         }
 
         private void TickMissingHover()
