@@ -290,21 +290,21 @@ namespace TabsLevelReplay
             _returnPending = false;
 
             // 回放/修改的运行时标记可能残留到下一场：开战时按这一场是否真的是回放局统一校正。
-            TABSCampaignLevelAsset cur0 = null;
-            try { cur0 = CampaignPlayerDataHolder.GetCurrentLevel(); } catch { }
+            TABSCampaignLevelAsset currentLevel = null;
+            try { currentLevel = CampaignPlayerDataHolder.GetCurrentLevel(); } catch { }
             // A level counts as a campaign level only when LevelKeys gives at least one key.
             // Anything else is handled as a normal battle.
-            bool inGame0 = cur0 != null && ReplayRuntime.LevelKeys(cur0).Length > 0;
+            bool inCampaignLevel = currentLevel != null && ReplayRuntime.LevelKeys(currentLevel).Length > 0;
             // This is read before EnsureEditMode below, so an edit flag restored there is not part
             // of this check.
-            BattleFromReplay = inGame0 && (ReplayEditMode || _editLoopActive || ReplayRuntime.ReplayLevelActive);
+            BattleFromReplay = inCampaignLevel && (ReplayEditMode || _editLoopActive || ReplayRuntime.ReplayLevelActive);
             ReplayRuntime.AppliedThisBattle = false;
             // 修改模式标记被抹掉时，按记下的录像编号接回来。
             EnsureEditMode();
 
             // For a level that is not a campaign level, all leftover replay, loop and edit state
             // is dropped.
-            if (!inGame0)
+            if (!inCampaignLevel)
             {
                 ReplayPlugin.LogInfo("开战校验: 当前不是有效战役关卡, 清除残留回放状态");
                 ClearNormalResidue();
@@ -2518,10 +2518,10 @@ namespace TabsLevelReplay
             string state = "?", cnt = "?";
             try
             {
-                Type T = svc.GetType();
-                PropertyInfo p = T.GetProperty("CurrentState", BF_ALL);
+                Type t = svc.GetType();
+                PropertyInfo p = t.GetProperty("CurrentState", BF_ALL);
                 if (p != null) { object v = p.GetValue(svc, null); if (v != null) state = v.ToString(); }
-                FieldInfo f = T.GetField("stateCounter", BF_ALL);
+                FieldInfo f = t.GetField("stateCounter", BF_ALL);
                 if (f != null) { object v = f.GetValue(svc); if (v != null) cnt = v.ToString(); }
             }
             catch { }
@@ -2615,15 +2615,15 @@ namespace TabsLevelReplay
             }
 
             // ---------- 2: 等本局刷新并重新完成阵型注入 ----------
-            bool l2 = false;
-            try { l2 = TABSSceneManager.IsLoading; } catch { }
+            bool stage2Loading = false;
+            try { stage2Loading = TABSSceneManager.IsLoading; } catch { }
             // Any loading frame pushes the stage-2 check 0.4 s later, so injection is only judged
             // once the scene has settled.
-            if (l2) { _restartAt = now + 0.4f; return; }
+            if (stage2Loading) { _restartAt = now + 0.4f; return; }
             if (now < _restartAt) return;
-            bool in2 = false;
-            try { in2 = TABSSceneManager.IsInGameScene(); } catch { }
-            if (!in2) return;
+            bool stage2InGame = false;
+            try { stage2InGame = TABSSceneManager.IsInGameScene(); } catch { }
+            if (!stage2InGame) return;
 
             // After the reset the game normally places the layout itself. If it has not done so
             // within 0.9 s, TryForceInject places it, at most 3 times and 2 s apart. Pending stays

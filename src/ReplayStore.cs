@@ -103,9 +103,9 @@ namespace TabsLevelReplay
                         Save();
                         ReplayPlugin.LogInfo("已整理老存档里的关卡显示名与序号");
                     }
-                    catch (Exception sex2)
+                    catch (Exception saveEx)
                     {
-                        ReplayPlugin.LogWarning("整理后保存失败: " + sex2.Message);
+                        ReplayPlugin.LogWarning("整理后保存失败: " + saveEx.Message);
                     }
                 }
                 // 主存档是空的也不是坏消息: 一定是某次写入出了问题, 备份文件里极有可能还有数据
@@ -509,8 +509,8 @@ namespace TabsLevelReplay
             LevelReplaySet curSet = null;
             ReplayEntryData curEntry = null;
             // 旧存档里缺少序号的录像: 这个关卡的录像需要重编序号
-            bool setHasDup = false;
-            List<LevelReplaySet> dupSets = new List<LevelReplaySet>();
+            bool setMissingSeq = false;
+            List<LevelReplaySet> renumberSets = new List<LevelReplaySet>();
             for (int i = 0; i < lines.Length; i++)
             {
                 string line = lines[i];
@@ -530,7 +530,7 @@ namespace TabsLevelReplay
                     curSet.entries = new List<ReplayEntryData>();
                     db.levels.Add(curSet);
                     curEntry = null;
-                    setHasDup = false;
+                    setMissingSeq = false;
                 }
                 else if (tag == "E" && f.Length >= 5 && curSet != null)
                 {
@@ -555,7 +555,7 @@ namespace TabsLevelReplay
                         curEntry.seq = curSet.nextSeq++;
                         // Once set, this stays true for every remaining entry of the same set, so
                         // the whole set is queued for renumbering.
-                        setHasDup = true;
+                        setMissingSeq = true;
                     }
                     if (f.Length >= 8)
                     {
@@ -584,7 +584,7 @@ namespace TabsLevelReplay
                     curEntry.unitsTeam0 = new List<ReplayUnitData>();
                     curEntry.unitsTeam1 = new List<ReplayUnitData>();
                     curSet.entries.Add(curEntry);
-                    if (setHasDup && curSet != null && !dupSets.Contains(curSet)) dupSets.Add(curSet);
+                    if (setMissingSeq && curSet != null && !renumberSets.Contains(curSet)) renumberSets.Add(curSet);
                 }
                 else if ((tag == "U0" || tag == "U1") && f.Length >= 10 && curEntry != null)
                 {
@@ -608,25 +608,25 @@ namespace TabsLevelReplay
                 }
             }
             // 把需要重编的关卡倒序排列后重编 1..N
-            for (int di = 0; di < dupSets.Count; di++)
+            for (int ri = 0; ri < renumberSets.Count; ri++)
             {
-                LevelReplaySet ds = dupSets[di];
-                if (ds == null || ds.entries == null) continue;
-                int n = ds.entries.Count;
+                LevelReplaySet set = renumberSets[ri];
+                if (set == null || set.entries == null) continue;
+                int n = set.entries.Count;
                 List<ReplayEntryData> list = new List<ReplayEntryData>(n);
                 // The queued sets are reversed and renumbered from 1. File order A, B, C becomes C
                 // = 1, B = 2, A = 3, and every name is regenerated regardless of auto.
-                for (int i = n - 1; i >= 0; i--) list.Add(ds.entries[i]);
+                for (int i = n - 1; i >= 0; i--) list.Add(set.entries[i]);
                 for (int i = 0; i < n; i++)
                 {
                     ReplayEntryData e = list[i];
                     if (e == null) continue;
                     e.seq = i + 1;
-                    string levelName = !string.IsNullOrEmpty(ds.levelName) ? ds.levelName : e.levelName;
+                    string levelName = !string.IsNullOrEmpty(set.levelName) ? set.levelName : e.levelName;
                     e.name = levelName + " " + e.seq.ToString(CultureInfo.InvariantCulture);
                 }
-                ds.entries = list;
-                ds.nextSeq = n + 1;
+                set.entries = list;
+                set.nextSeq = n + 1;
             }
             // 把存档里可能残留的「关卡对象名」换成干净的关卡名
             for (int si = 0; si < db.levels.Count; si++)
