@@ -1538,8 +1538,8 @@ namespace TabsLevelReplay
                     {
                         for (int i = 0; i < all.Length; i++)
                         {
-                            EventSystem e2 = all[i] as EventSystem;
-                            if (e2 != null && e2.gameObject.activeInHierarchy) { es = e2; break; }
+                            EventSystem candidate = all[i] as EventSystem;
+                            if (candidate != null && candidate.gameObject.activeInHierarchy) { es = candidate; break; }
                         }
                     }
                 }

@@ -332,17 +332,17 @@ namespace TabsLevelReplay
             }
 
             // 4) 全局资源扫描
-            UnitBlueprint g = ScanAssets(modId, unitId, unitName, assetName, false);
-            if (g != null) return g;
+            UnitBlueprint exactAsset = ScanAssets(modId, unitId, unitName, assetName, false);
+            if (exactAsset != null) return exactAsset;
 
             // 5) 模糊匹配兜底（名字允许大小写差异 / 包含）
             if (db != null)
             {
-                UnitBlueprint f = ScanList(db.UnitList, modId, unitId, unitName, assetName, true);
-                if (f != null) return f;
+                UnitBlueprint fuzzyListed = ScanList(db.UnitList, modId, unitId, unitName, assetName, true);
+                if (fuzzyListed != null) return fuzzyListed;
             }
-            UnitBlueprint g2 = ScanAssets(modId, unitId, unitName, assetName, true);
-            if (g2 != null) return g2;
+            UnitBlueprint fuzzyAsset = ScanAssets(modId, unitId, unitName, assetName, true);
+            if (fuzzyAsset != null) return fuzzyAsset;
 
             ReplayPlugin.LogWarning("兵种解析失败: id=" + modId + ":" + unitId + " 名字=" + unitName + " 资产=" + assetName);
             return null;
